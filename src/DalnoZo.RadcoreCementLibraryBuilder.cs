@@ -370,9 +370,9 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
             {
                 foreach (string Path2 in Directory.GetFiles(Path, "*", SearchOption.AllDirectories))
                 {
-                    // The entry name is the path relative to the input root. The +1 skips the
-                    // separator after the root.
-                    Files.Add(new File(Path2, Path2.Substring(Path.Length + 1)));
+                    // The entry name is the path relative to the input root, whether or not the
+                    // root was given with a trailing separator.
+                    Files.Add(new File(Path2, System.IO.Path.GetRelativePath(Path, Path2)));
                 }
             }
 
