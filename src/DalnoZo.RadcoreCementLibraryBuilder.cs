@@ -133,6 +133,7 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
             {
                 Console.WriteLine("No inputs specified.");
                 Pause();
+                return;
             }
 
             // The preserve and memory switches are applied after parsing, so they reach every
