@@ -155,14 +155,14 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
 
             // The composites broadcast each stage to all members. Unload must run before Save so
             // that memory-loaded archives release their files before outputs are created.
-            Inputs Inputs2 = new Inputs(Inputs);
-            Outputs Outputs2 = new Outputs(Outputs);
+            Inputs AllInputs = new Inputs(Inputs);
+            Outputs AllOutputs = new Outputs(Outputs);
 
-            Inputs2.Load();
-            Outputs2.Create(BigEndian, Alignment);
-            Inputs2.AddEntries(Outputs2);
-            Inputs2.Unload();
-            Outputs2.Save();
+            AllInputs.Load();
+            AllOutputs.Create(BigEndian, Alignment);
+            AllInputs.AddEntries(AllOutputs);
+            AllInputs.Unload();
+            AllOutputs.Save();
         }
 
         /// <summary>
@@ -253,23 +253,23 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
         /// </summary>
         private class Inputs : IInput
         {
-            private readonly IEnumerable<IInput> Inputs2;
+            private readonly IEnumerable<IInput> Members;
 
-            public Inputs(IEnumerable<IInput> Inputs) => Inputs2 = Inputs;
+            public Inputs(IEnumerable<IInput> Inputs) => Members = Inputs;
 
             public void Load()
             {
-                foreach (IInput Input in Inputs2) Input.Load();
+                foreach (IInput Input in Members) Input.Load();
             }
 
             public void AddEntries(IOutput Output)
             {
-                foreach (IInput Input in Inputs2) Input.AddEntries(Output);
+                foreach (IInput Input in Members) Input.AddEntries(Output);
             }
 
             public void Unload()
             {
-                foreach (IInput Input in Inputs2) Input.Unload();
+                foreach (IInput Input in Members) Input.Unload();
             }
         }
 
@@ -411,23 +411,23 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
 
         private class Outputs : IOutput
         {
-            private readonly IEnumerable<IOutput> Outputs2;
+            private readonly IEnumerable<IOutput> Members;
 
-            public Outputs(IEnumerable<IOutput> Outputs) => Outputs2 = Outputs;
+            public Outputs(IEnumerable<IOutput> Outputs) => Members = Outputs;
 
             public void Create(bool BigEndian, uint Alignment)
             {
-                foreach (IOutput Output in Outputs2) Output.Create(BigEndian, Alignment);
+                foreach (IOutput Output in Members) Output.Create(BigEndian, Alignment);
             }
 
             public void AddEntry(string Name, DataSource DataSource, DateTime? Time)
             {
-                foreach (IOutput Output in Outputs2) Output.AddEntry(Name, DataSource, Time);
+                foreach (IOutput Output in Members) Output.AddEntry(Name, DataSource, Time);
             }
 
             public void Save()
             {
-                foreach (IOutput Output in Outputs2) Output.Save();
+                foreach (IOutput Output in Members) Output.Save();
             }
         }
 
