@@ -232,7 +232,7 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
 
             public override void Write(Stream Stream)
             {
-                using (FileStream Stream2 = File.OpenRead(Path)) Stream2.CopyTo(Stream);
+                using (FileStream SourceStream = File.OpenRead(Path)) SourceStream.CopyTo(Stream);
             }
         }
 
@@ -369,11 +369,11 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
 
             public void Load()
             {
-                foreach (string Path2 in Directory.GetFiles(Path, "*", SearchOption.AllDirectories))
+                foreach (string FilePath in Directory.GetFiles(Path, "*", SearchOption.AllDirectories))
                 {
                     // The entry name is the path relative to the input root, whether or not the
                     // root was given with a trailing separator.
-                    Files.Add(new File(Path2, System.IO.Path.GetRelativePath(Path, Path2)));
+                    Files.Add(new File(FilePath, System.IO.Path.GetRelativePath(Path, FilePath)));
                 }
             }
 
@@ -569,26 +569,26 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
 
             public void AddEntry(string Name, DataSource DataSource, DateTime? Time)
             {
-                string Path2 = System.IO.Path.Combine(Path, Name);
+                string FilePath = System.IO.Path.Combine(Path, Name);
                 // An empty output path means the current directory. The trailing separator stops a
                 // sibling such as "out2" from matching "out".
                 string BasePath = System.IO.Path.GetFullPath(string.IsNullOrEmpty(Path) ? "." : Path);
                 if (!BasePath.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString())) BasePath += System.IO.Path.DirectorySeparatorChar;
-                string FullPath2 = System.IO.Path.GetFullPath(Path2);
+                string FullFilePath = System.IO.Path.GetFullPath(FilePath);
                 // Rejects entry names like "..\x" or rooted paths that would write outside the
                 // output folder.
-                if (!FullPath2.StartsWith(BasePath, StringComparison.OrdinalIgnoreCase))
+                if (!FullFilePath.StartsWith(BasePath, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new InvalidDataException("Entry name \"" + Name + "\" resolves outside the output directory.");
                 }
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path2));
-                using (FileStream Stream = File.Create(Path2))
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(FilePath));
+                using (FileStream Stream = File.Create(FilePath))
                 {
                     DataSource.Write(Stream);
                 }
                 // The time is set after the stream is closed, since writing would otherwise
                 // overwrite the last-write time.
-                if (Time != null) File.SetLastWriteTime(Path2, Time.Value);
+                if (Time != null) File.SetLastWriteTime(FilePath, Time.Value);
             }
 
             public void Save()
