@@ -315,7 +315,7 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
                     }
 
                     // A null time makes Save stamp the entry with the current time.
-                    Output.AddEntry(NameEntry.Name, DataSource, PreserveTimes ? (DateTime?)NameEntry.Time : null);
+                    Output.AddEntry(NameEntry.Name, DataSource, PreserveTimes ? NameEntry.Time : null);
                 }
             }
 
@@ -382,7 +382,7 @@ namespace DalnoZo.RadcoreCementLibraryBuilder
                 foreach (File File in Files)
                 {
                     // Each FileDataSource reads its size when AddEntries runs here.
-                    Output.AddEntry(File.Name, File.CreateDataSource(), PreserveTimes ? (DateTime?)File.GetTime() : null);
+                    Output.AddEntry(File.Name, File.CreateDataSource(), PreserveTimes ? File.GetTime() : null);
                 }
             }
 
