@@ -53,19 +53,19 @@ namespace DalnoZo.RadcoreCementLibraryBuilder.Tests
             string Folder = PathOf(Name);
             for (int Index = 0; Index < NamesAndTexts.Length; Index += 2)
             {
-                string Path2 = Path.Combine(Folder, NamesAndTexts[Index]);
-                Directory.CreateDirectory(Path.GetDirectoryName(Path2));
-                File.WriteAllText(Path2, NamesAndTexts[Index + 1]);
+                string FilePath = Path.Combine(Folder, NamesAndTexts[Index]);
+                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+                File.WriteAllText(FilePath, NamesAndTexts[Index + 1]);
             }
             return Folder;
         }
 
         private static SortedDictionary<string, string> ReadFolder(string Folder) => new SortedDictionary<string, string>(
-            Directory.GetFiles(Folder, "*", SearchOption.AllDirectories).ToDictionary(Path2 => Path.GetRelativePath(Folder, Path2), File.ReadAllText));
+            Directory.GetFiles(Folder, "*", SearchOption.AllDirectories).ToDictionary(FilePath => Path.GetRelativePath(Folder, FilePath), File.ReadAllText));
 
-        private static RadcoreCementLibrary ReadArchive(string Path2)
+        private static RadcoreCementLibrary ReadArchive(string ArchivePath)
         {
-            using (BinaryReader Reader = new BinaryReader(File.OpenRead(Path2))) return new RadcoreCementLibrary(Reader);
+            using (BinaryReader Reader = new BinaryReader(File.OpenRead(ArchivePath))) return new RadcoreCementLibrary(Reader);
         }
 
         [Fact]
